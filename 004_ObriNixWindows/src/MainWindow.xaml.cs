@@ -15,9 +15,7 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Animation;
 using ObriNix.Windows.Core.Models;
-using ObriNix.Windows.Core.Services;
 using ObriNix.Windows.Models;
-using ObriNix.Windows.Services;
 using ObriNix.Windows.Updates;
 using Windows.Graphics;
 

@@ -270,8 +270,9 @@ public static class WindowsDiagnosticLog
             .Replace('\n', ' ')
             .Replace('\t', ' ')
             .Trim();
-        value = SecretAssignment.Replace(value, "$1=<redacted>");
+        // Bearer first, so "Authorization: Bearer x" loses the token rather than only the scheme.
         value = BearerToken.Replace(value, "Bearer <redacted>");
+        value = SecretAssignment.Replace(value, "$1=<redacted>");
         // Repeated until stable, because one pass turns four spaces into two rather than one.
         while (value.Contains("  ", StringComparison.Ordinal))
         {

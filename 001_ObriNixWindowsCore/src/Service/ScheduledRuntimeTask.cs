@@ -179,6 +179,42 @@ public static class ScheduledRuntimeTask
         };
     }
 
+    /// <summary>
+    /// Starts the registered task now. The Task Scheduler runs it elevated, so the app needs no new
+    /// UAC prompt; a start while it already runs is ignored by the task's instance policy.
+    /// </summary>
+    public static void Run(string taskName)
+    {
+        string normalizedTaskName = RequireTaskName(taskName);
+        object? service = null;
+        object? rootFolder = null;
+        object? task = null;
+        object? runningTask = null;
+        try
+        {
+            Type serviceType = Type.GetTypeFromProgID("Schedule.Service")
+                ?? throw new InvalidOperationException(
+                    "Windows Task Scheduler COM service is unavailable.");
+            service = Activator.CreateInstance(serviceType)
+                ?? throw new InvalidOperationException(
+                    "Cannot create Windows Task Scheduler COM service.");
+            dynamic dynamicService = service;
+            dynamicService.Connect();
+            dynamic dynamicRootFolder = dynamicService.GetFolder("\\");
+            rootFolder = dynamicRootFolder;
+            dynamic dynamicTask = dynamicRootFolder.GetTask(normalizedTaskName);
+            task = dynamicTask;
+            runningTask = dynamicTask.Run(null);
+        }
+        finally
+        {
+            ReleaseCom(runningTask);
+            ReleaseCom(task);
+            ReleaseCom(rootFolder);
+            ReleaseCom(service);
+        }
+    }
+
     public static void Unregister(string taskName)
     {
         string normalizedTaskName = RequireTaskName(taskName);

@@ -64,9 +64,9 @@ public static class WindowsRuntimeIdentity
         if (string.IsNullOrWhiteSpace(normalized))
             throw new ArgumentException("Windows user SID is missing", nameof(sid));
 
-        byte[] bytes = System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(normalized));
+        byte[] bytes = System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(normalized));
         // Takes the first 6 bytes of the SHA-256 digest, giving 12 uppercase hex characters, so
         // task, pipe and folder names stay short yet still differ per SID.
-        return Convert.ToHexString(bytes.AsSpan(0, 6));
+        return BitConverter.ToString(bytes, 0, 6).Replace("-", "");
     }
 }

@@ -7,6 +7,7 @@ using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using ObriNix.Windows.Core.Diagnostics;
 using ObriNix.Windows.Models;
+using ObriNix.Windows.Updates;
 
 namespace ObriNix.Windows.Diagnostics;
 
@@ -154,8 +155,8 @@ public sealed class ClientDiagnosticReporter : IDisposable
         {
             ReportId = reportId,
             Platform = "windows",
-            VersionCode = 80092L,
-            VersionName = "0.8.92-wip",
+            VersionCode = AppInfo.VersionCode,
+            VersionName = AppInfo.VersionName,
             Severity = NormalizeSeverity(severity),
             Category = SafeIdentifier(category, 32, "client"),
             Stage = SafeIdentifier(stage, 96, "unknown"),

@@ -1,9 +1,18 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace ObriNix.Windows.Updates;
+
+/// <summary>The steps of fetching an installer, in order.</summary>
+public enum ClientUpdateStage
+{
+    Downloading,
+    Verifying,
+    Verified,
+}
 
 public sealed class ClientUpdateClient : IDisposable
 {
@@ -244,6 +253,108 @@ public sealed class ClientUpdateClient : IDisposable
 
         return candidates;
     }
+
+    /// <summary>
+    /// Fetches a release that CheckAsync accepted. The trusted candidates are tried in order; each
+    /// one streams to a file under the local "RENDAREN Tunnel/client-updates" folder and must match
+    /// the release's size and SHA-256. The Authenticode check is the caller's, before any launch.
+    /// </summary>
+    public async Task<VerifiedClientInstaller> DownloadAsync(
+        string serviceUrl,
+        string vpnToken,
+        ClientUpdateRelease release,
+        IProgress<ClientUpdateProgress>? progress = null,
+        CancellationToken cancellationToken = default)
+    {
+        var service = RequireServiceUri(serviceUrl);
+        var token = RequireToken(vpnToken);
+        var limit = Math.Min(release.SizeBytes, MaxInstallerBytes);
+        Directory.CreateDirectory(DownloadDirectory);
+        var target = Path.Combine(DownloadDirectory, $"TunFox-Setup-{release.ReleaseId}.exe");
+        var partial = target + ".part";
+        Exception? lastError = null;
+        foreach (var candidate in TrustedDownloadCandidates(service, release))
+        {
+            try
+            {
+                progress?.Report(new ClientUpdateProgress(ClientUpdateStage.Downloading, 0, release.SizeBytes));
+                using var request = new HttpRequestMessage(HttpMethod.Get, candidate);
+                // Mirrors are static files; only the service itself gets the token.
+                if (IsTrustedMasterOrigin(service, candidate))
+                {
+                    request.Headers.TryAddWithoutValidation("X-RENDAREN-Token", token);
+                }
+
+                using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+                if (!response.IsSuccessStatusCode)
+                {
+                    throw new HttpRequestException($"Update download HTTP {(int)response.StatusCode}", null, response.StatusCode);
+                }
+
+                if (response.Content.Headers.ContentLength > limit)
+                {
+                    throw new InvalidDataException("Windows update installer is larger than the release allows.");
+                }
+
+                long length = 0;
+                string sha;
+                await using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
+                await using (var file = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None))
+                using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
+                {
+                    var buffer = new byte[81920];
+                    int read;
+                    while ((read = await source.ReadAsync(buffer, cancellationToken)) > 0)
+                    {
+                        length += read;
+                        // Counted while streaming as well, since a body may carry no length.
+                        if (length > limit)
+                        {
+                            throw new InvalidDataException("Windows update installer is larger than the release allows.");
+                        }
+
+                        hash.AppendData(buffer, 0, read);
+                        await file.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+                        progress?.Report(new ClientUpdateProgress(ClientUpdateStage.Downloading, length, release.SizeBytes));
+                    }
+
+                    sha = Convert.ToHexString(hash.GetHashAndReset());
+                }
+
+                progress?.Report(new ClientUpdateProgress(ClientUpdateStage.Verifying, length, release.SizeBytes));
+                if (length != release.SizeBytes)
+                {
+                    throw new InvalidDataException("Windows update installer size does not match the release.");
+                }
+
+                if (!string.Equals(sha, release.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new InvalidDataException("Windows update installer SHA-256 does not match the release.");
+                }
+
+                File.Move(partial, target, true);
+                progress?.Report(new ClientUpdateProgress(ClientUpdateStage.Verified, length, release.SizeBytes));
+                return new VerifiedClientInstaller(target, release.ReleaseId, release.VersionCode, sha);
+            }
+            catch (Exception error) when (
+                error is HttpRequestException or IOException or InvalidDataException or TaskCanceledException &&
+                !cancellationToken.IsCancellationRequested)
+            {
+                // The next candidate is tried; a partial file is never left to be launched.
+                lastError = error;
+                File.Delete(partial);
+            }
+        }
+
+        throw new InvalidOperationException(
+            "Windows update download failed: " + Safe(lastError?.Message ?? string.Empty),
+            lastError);
+    }
+
+    private static string DownloadDirectory => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "RENDAREN Tunnel",
+        "client-updates");
 
     private static bool IsTrustedMirror(Uri trustedService, Uri mirror)
     {

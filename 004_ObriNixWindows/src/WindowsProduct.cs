@@ -1,0 +1,8 @@
+using ObriNix.Windows.Updates;
+
+namespace ObriNix.Windows;
+
+public static class WindowsProduct
+{
+    public const string DisplayVersion = AppInfo.VersionName;
+}
