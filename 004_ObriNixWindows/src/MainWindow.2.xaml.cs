@@ -464,7 +464,7 @@ namespace ObriNix.Windows
         /// The newest event is inserted first. The log is trimmed from the end to 200 entries, so
         /// the oldest entries are dropped.
         /// </summary>
-        private void AddEvent(string title, string detail, string severity)
+        private void AddEvent(string title, string detail, string severity = "info")
         {
             var safeDetail = SafeMessage(detail);
             var item = new ClientEventItem(DateTime.Now.ToString("HH:mm:ss"), title, safeDetail, severity);
