@@ -226,10 +226,7 @@ public sealed partial class MainWindow
         _accountRefreshInFlight = true;
         try
         {
-            using var client = new AccountAccessClient();
-            var account = await client.FetchAsync(access.ServiceUrl, access.VpnToken);
-            _accountSnapshot = account;
-            UpdateAccountDisplay(account);
+            await FetchAccountSnapshotAsync(access);
         }
         catch (Exception exception)
         {
@@ -241,6 +238,14 @@ public sealed partial class MainWindow
         {
             _accountRefreshInFlight = false;
         }
+    }
+
+    private async Task FetchAccountSnapshotAsync(StoredDeviceAccess access)
+    {
+        using var client = new AccountAccessClient();
+        var account = await client.FetchAsync(access.ServiceUrl, access.VpnToken);
+        _accountSnapshot = account;
+        UpdateAccountDisplay(account);
     }
 
     private async Task RefreshDevicesAsync()
