@@ -305,10 +305,21 @@ public sealed partial class MainWindow
 
         try
         {
-            using var client = new ClientUpdateClient();
-            var release = await client.CheckAsync(access.ServiceUrl, access.VpnToken);
-            state.LastCheckUtc = DateTimeOffset.UtcNow;
-            _clientUpdateStateStore.Save(state);
+            ClientUpdateRelease? release;
+            try
+            {
+                using var client = new ClientUpdateClient();
+                release = await client.CheckAsync(access.ServiceUrl, access.VpnToken);
+            }
+            finally
+            {
+                // Every attempt counts, so a failing check waits for the next interval too. The
+                // state is read again: a snooze or a cleared release made meanwhile stays.
+                state = _clientUpdateStateStore.Load();
+                state.LastCheckUtc = DateTimeOffset.UtcNow;
+                _clientUpdateStateStore.Save(state);
+            }
+
             _clientUpdateRelease = release;
             if (release is null)
             {

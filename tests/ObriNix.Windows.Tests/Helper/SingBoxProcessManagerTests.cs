@@ -82,5 +82,9 @@ public class SingBoxProcessManagerTests
         Assert.Equal(443, proxy["server_port"]!.GetValue<int>());
         Assert.Null(proxy["up_mbps"]);
         Assert.DoesNotContain("203.0.113.7", config.ToJsonString());
+
+        var withPort = SingBoxProcessManager.BuildConfig(Request() with { Server = "[2001:db8::5]:8443" })["outbounds"]![0]!;
+        Assert.Equal("2001:db8::5", withPort["server"]!.GetValue<string>());
+        Assert.Equal(8443, withPort["server_port"]!.GetValue<int>());
     }
 }
