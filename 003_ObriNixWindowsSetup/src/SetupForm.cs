@@ -126,6 +126,9 @@ internal sealed class SetupForm : Form
 		var cancel = new Button{Text = "Отмена", Size = new(100, 36), Location = new(390, 608)};
 		cancel.Click += (_, _) => Close();
 		Controls.Add(cancel);
+		// The window stays open while the install runs (the marquee is on), so the worker's status
+		// callbacks never reach a disposed form and the install is not cut off midway.
+		FormClosing += (_, e) => { if (_progress.Style == ProgressBarStyle.Marquee) e.Cancel = true; };
 		FormClosed += (_, _) =>
 		{
 			// Post-install actions run only after a successful install; closing via Cancel or the

@@ -13,10 +13,11 @@ public static class WindowsDiagnosticLog
 
     /// <summary>
     /// Keeps the key name and replaces only the value, so "password: hunter" becomes
-    /// "password=&lt;redacted&gt;"; the value ends at whitespace, ';', ',' or '&amp;'.
+    /// "password=&lt;redacted&gt;"; the value ends at whitespace, ';', ',' or '&amp;', and a leading
+    /// Bearer or Basic scheme word goes with it.
     /// </summary>
     private static readonly Regex SecretAssignment = new(
-        @"(?i)(vpn[_-]?token|access[_-]?token|authorization|password|api[_-]?key)\s*[:=]\s*([^\s;,&]+)",
+        @"(?i)(vpn[_-]?token|access[_-]?token|authorization|password|api[_-]?key)\s*[:=]\s*((?:(?:Bearer|Basic)\s+)?[^\s;,&]+)",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private static readonly Regex BearerToken = new(

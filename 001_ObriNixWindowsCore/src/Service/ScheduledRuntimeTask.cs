@@ -129,7 +129,7 @@ public static class ScheduledRuntimeTask
             return $"state={TaskStateLabel(state)}({state}); LastTaskResult={TaskResultLabel(lastResult)}" +
                 $"(0x{unchecked((uint)lastResult):X8}); last_run={lastRunTime:O}";
         }
-        catch (COMException exception) when (unchecked((uint)exception.HResult) == 0x80070002)
+        catch (Exception exception) when (unchecked((uint)exception.HResult) == 0x80070002)
         {
             return "task=missing";
         }
@@ -236,7 +236,7 @@ public static class ScheduledRuntimeTask
             {
                 dynamicRootFolder.DeleteTask(normalizedTaskName, 0);
             }
-            catch (COMException exception) when (unchecked((uint)exception.HResult) == 0x80070002)
+            catch (Exception exception) when (unchecked((uint)exception.HResult) == 0x80070002)
             {
                 // The task does not exist; nothing to remove.
             }

@@ -10,7 +10,7 @@ public class DiagnosticsAndIdentityTests
     public void LogRedactsSecretsAndKeepsTheLastCrash()
     {
         var marker = Guid.NewGuid().ToString("N");
-        WindowsDiagnosticLog.WriteAlways("test", "secrets", $"{marker} vpn_token=abcdef123 password: hunter2; Authorization=Bearer sk-live-999\nnext");
+        WindowsDiagnosticLog.WriteAlways("test", "secrets", $"{marker} vpn_token=abcdef123 password: hunter2; Authorization=Bearer sk-live-999 Authorization: Basic dXNlcjpwYXNz\nnext");
         WindowsDiagnosticLog.WriteCrash("test", "boom_" + marker, new InvalidOperationException("api_key=zzz failed"));
 
         var line = WindowsDiagnosticLog.ReadTail().Split('\n').Single(entry => entry.Contains(marker) && entry.Contains("stage=secrets"));
@@ -19,6 +19,7 @@ public class DiagnosticsAndIdentityTests
         Assert.DoesNotContain("abcdef123", line);
         Assert.DoesNotContain("hunter2", line);
         Assert.DoesNotContain("sk-live-999", line);
+        Assert.DoesNotContain("dXNlcjpwYXNz", line);
         Assert.Contains("next", line);
 
         var crash = WindowsDiagnosticLog.ReadLastCrash();
