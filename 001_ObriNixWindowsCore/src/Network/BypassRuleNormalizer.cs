@@ -236,20 +236,14 @@ public static class BypassRuleNormalizer
                         await socket.ConnectAsync(
                             new IPEndPoint(address, context.DnsEndPoint.Port),
                             cancellationToken);
-                        // The stream takes ownership of the socket, so it is disposed here only on
-                        // the failure paths below.
+                        // The stream takes ownership of the socket, so it is disposed only on the
+                        // failure path above.
                         return new NetworkStream(socket, ownsSocket: true);
                     }
                     catch (SocketException error)
                     {
                         socket.Dispose();
                         lastError = error;
-                    }
-                    catch
-                    {
-                        // A connect timeout or a cancelled lookup ends the attempt.
-                        socket.Dispose();
-                        throw;
                     }
                 }
                 // This is only reached when every bootstrap address failed. The last socket error
