@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-dotnet build 003_ObriNixWindowsSetup/ObriNix.Windows.Setup.csproj -nologo
+dotnet build ObriNix.Windows.Setup/ObriNix.Windows.Setup.csproj -nologo
 dotnet test tests/ObriNix.Windows.Tests/ObriNix.Windows.Tests.csproj -nologo
 dotnet build tests/ObriNix.Windows.Setup.Tests/ObriNix.Windows.Setup.Tests.csproj -nologo
 
