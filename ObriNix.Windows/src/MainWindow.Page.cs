@@ -37,7 +37,7 @@ public sealed partial class MainWindow
         UserBypassDomains.Clear();
         foreach (var domain in bypassSettings.Domains)
         {
-            UserBypassDomains.Add(new Models.UserBypassDomainItem(domain.Domain, domain.IncludeSubdomains));
+            UserBypassDomains.Add(new UserBypassDomainItem(domain.Domain, domain.IncludeSubdomains));
         }
 
         UserBypassPrefixesTextBox.Text = string.Join(Environment.NewLine, bypassSettings.Prefixes);
@@ -68,7 +68,7 @@ public sealed partial class MainWindow
     {
         _clientUpdateRelease = null;
         ClientUpdateBanner.Visibility = Visibility.Collapsed;
-        ClientUpdateSettingsStatusText.Text = "Windows 0.8.92-wip · привяжите компьютер для проверки обновлений";
+        ClientUpdateSettingsStatusText.Text = $"Windows {WindowsProduct.DisplayVersion} · привяжите компьютер для проверки обновлений";
         OrbActionText.Text = "Привязать ПК";
         OrbModeText.Text = ServerModePresentation.OrbLabel(_preferredMode);
         HomePlanText.Text = "Не привязан";

@@ -23,8 +23,6 @@ namespace ObriNix.Windows;
 
 public sealed partial class MainWindow : Window
 {
-    #region New Dashboard Logic
-
     private bool _devicesRefreshBusy;
     private bool _devicesActionBusy;
     private bool _devicesSectionExpanded;
@@ -44,7 +42,7 @@ public sealed partial class MainWindow : Window
         NavigateTo("account");
         SetDevicesSectionExpanded(false);
     }
-    #endregion
+
     /// <summary>
     /// Counted in status-timer ticks, not milliseconds, so the account data refreshes once every 15
     /// ticks.

@@ -377,9 +377,9 @@ public sealed class ClientUpdateClient : IDisposable
             mirrorHost.EndsWith("." + trustedHost, StringComparison.OrdinalIgnoreCase);
         // Subdomains of the staging host are accepted as mirrors only while the service itself is
         // one of the known master hosts.
-        var knownRenroTiaOnionMirror = IsKnownRenroTiaMaster(trustedHost) &&
+        var knownRenroTiaStagingMirror = IsKnownRenroTiaMaster(trustedHost) &&
             mirrorHost.EndsWith(".vpn.staging-master.example", StringComparison.OrdinalIgnoreCase);
-        if (!sameExplicitOrigin && !knownRenroTiaOnionMirror)
+        if (!sameExplicitOrigin && !knownRenroTiaStagingMirror)
         {
             return false;
         }
