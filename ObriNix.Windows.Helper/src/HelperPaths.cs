@@ -1,4 +1,3 @@
-using ObriNix.Windows.Core.Service;
 namespace ObriNix.Windows.Helper;
 internal static class HelperPaths
 {

@@ -70,7 +70,7 @@ internal static class Program
         WriteStartupDiagnostic("connected");
         // Declared before the reader and writer so it is disposed last, stopping the proxy core on
         // every exit path, including exceptions.
-        using var manager=new HelperLifetime(new SingBoxProcessManager());
+        using var coreLifetime=new HelperLifetime(new SingBoxProcessManager());
         using var writer=new StreamWriter(pipe,Utf8NoBom,4096,true){AutoFlush=true};
         using var reader=new StreamReader(pipe,Utf8NoBom,false,4096,true);
         using var lifetime=new CancellationTokenSource();
@@ -99,7 +99,7 @@ internal static class Program
             // code 0.
             if(operation=="shutdown")
             {
-                var stopped=await manager.Manager.StopAsync(CancellationToken.None);
+                var stopped=await coreLifetime.Manager.StopAsync(CancellationToken.None);
                 await writer.WriteLineAsync(JsonSerializer.Serialize(stopped,TunnelServiceProtocol.Json));
                 WriteStartupDiagnostic("exited:shutdown");
                 return 0;
@@ -107,9 +107,9 @@ internal static class Program
             // Connect without a payload falls through to the unknown-operation reply.
             TunnelServiceReply reply=operation switch
             {
-                "connect" when request.Connect is not null => await manager.Manager.ConnectAsync(request.Connect,lifetime.Token),
-                "disconnect" => await manager.Manager.StopAsync(lifetime.Token),
-                "status" => manager.Manager.GetStatus(),
+                "connect" when request.Connect is not null => await coreLifetime.Manager.ConnectAsync(request.Connect,lifetime.Token),
+                "disconnect" => await coreLifetime.Manager.StopAsync(lifetime.Token),
+                "status" => coreLifetime.Manager.GetStatus(),
                 _ => new TunnelServiceReply(false,"failed","","","Unknown helper operation","protocol","",0L,0L)
             };
             // Log everything except healthy status polls; a failed or not-ok status is still

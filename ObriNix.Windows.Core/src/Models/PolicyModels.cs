@@ -1,6 +1,6 @@
-namespace ObriNix.Windows.Core.Models;
-
 using System.Text.Json.Serialization;
+
+namespace ObriNix.Windows.Core.Models;
 
 /// <summary>
 /// Shape of one server entry as the service sends it, mapped by explicit snake_case names. Capacity

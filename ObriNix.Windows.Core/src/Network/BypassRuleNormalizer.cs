@@ -92,8 +92,6 @@ public static class BypassRuleNormalizer
         }
         value = value.Trim().Trim('[', ']').TrimEnd('.');
         if (value.StartsWith("*.", StringComparison.Ordinal)) value = value[2..];
-        // The result is discarded, so this call has no effect on the returned value.
-        TryNormalizePrefix(value, out _);
         return value;
     }
 

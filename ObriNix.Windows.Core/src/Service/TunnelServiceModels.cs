@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace ObriNix.Windows.Core.Service;
 
-/// <summary>VPN 连接请求。</summary>
+/// <summary>What the app asks the helper to connect to: the node, the token and the bypass rules.</summary>
 public sealed record TunnelConnectRequest(
     [property: JsonPropertyName("node_id")] string NodeId,
     [property: JsonPropertyName("node_name")] string NodeName,
@@ -15,7 +15,7 @@ public sealed record TunnelConnectRequest(
     [property: JsonPropertyName("bypass_ipv6")] string[]? BypassIpv6 = null,
     [property: JsonPropertyName("bypass_domains")] BypassDomainRule[]? BypassDomains = null);
 
-/// <summary>服务回复。</summary>
+/// <summary>The helper's reply: the tunnel state, the node and the traffic counters.</summary>
 public sealed record TunnelServiceReply(
     [property: JsonPropertyName("ok")] bool Ok,
     [property: JsonPropertyName("state")] string State,
