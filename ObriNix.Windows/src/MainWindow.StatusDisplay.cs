@@ -310,10 +310,10 @@ namespace ObriNix.Windows
         {
             var connectingCancel = _tunnelBusy
                 && string.Equals(_tunnelBusyOperation, "connecting", StringComparison.OrdinalIgnoreCase);
-            var busyCancel = _tunnelBusy
+            var queueConnect = _tunnelBusy
                 && TunnelTogglePolicy.ShouldQueueConnect(_tunnelBusyOperation)
                 && !_connectAfterDisconnectRequested;
-            var canToggleTunnel = busyCancel || connectingCancel || (!_tunnelBusy && _serviceState != "disconnecting");
+            var canToggleTunnel = queueConnect || connectingCancel || (!_tunnelBusy && _serviceState != "disconnecting");
             // Without linked access the orb acts as the link action. Its label is replaced only
             // when no link operation is running, so a link progress label is not overwritten.
             if (_linkedAccess is null)
